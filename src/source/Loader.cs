@@ -264,8 +264,8 @@ namespace ValheimThreeCompatibility
         // against. Throws on any mismatch; Finish logs it and installs nothing.
         private static void ValidateBuildTarget()
         {
-            string name = PatcherName;
-            string fileName = "CreatureLevelControl.dll";
+            string name = BuildTarget.Name;
+            string fileName = BuildTarget.TargetFile;
 
             if (string.IsNullOrEmpty(name))
             {
