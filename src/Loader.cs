@@ -81,7 +81,7 @@ namespace ValheimThreeCompatibility
             null);
 
         private static readonly MethodInfo PrepareCompatiblePathMethod = typeof(Loader).GetMethod(
-            "PrepareCompatiblePath",
+            PrepareMethodName,
             BindingFlags.Public | BindingFlags.Static,
             null,
             new[] { typeof(string) },
@@ -446,19 +446,19 @@ namespace ValheimThreeCompatibility
                     continue;
                 }
 
-                CodeInstruction original_call = original[i];
+                CodeInstruction loadFileCall = original[i];
 
                 // The addon's call takes the original call's place and its labels.
                 CodeInstruction addonCall = new CodeInstruction(OpCodes.Call, PrepareCompatiblePathMethod);
-                foreach (Label label in original_call.labels)
+                foreach (Label label in loadFileCall.labels)
                 {
                     addonCall.labels.Add(label);
                 }
 
                 // Block ends stay on the original call; every other block marker moves to
                 // the addon's call, which now comes first.
-                CodeInstruction originalCall = new CodeInstruction(original_call.opcode, original_call.operand);
-                foreach (ExceptionBlock block in original_call.blocks)
+                CodeInstruction originalCall = new CodeInstruction(loadFileCall.opcode, loadFileCall.operand);
+                foreach (ExceptionBlock block in loadFileCall.blocks)
                 {
                     if (block.blockType == ExceptionBlockType.EndExceptionBlock)
                     {
@@ -932,8 +932,7 @@ namespace ValheimThreeCompatibility
 
         private static void EnsureNoConflictingLoadedAssembly(string cachePath, string simpleName)
         {
-            Assembly[] loaded = AppDomain.CurrentDomain.GetAssemblies();
-            foreach (Assembly assembly in loaded)
+            foreach (Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())
             {
                 string loadedName;
                 try
