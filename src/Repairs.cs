@@ -351,7 +351,7 @@ internal sealed class Repairs {
     }
     Require(everybody == 5, "Expected five embedded broadcast constant loads");
     Require(MessageCalls() == 4, "Expected four creature message calls");
-    int sector = RewriteCalls(r => {
+    int calls = RewriteCalls(r => {
       if (r.DeclaringType.FullName == "ZDO" && r.Name == "GetSector" &&
           r.ReturnType.FullName == "Vector2i") return GameMethod("ZDO", "GetSector", 0);
       if (r.DeclaringType.FullName == "ZoneSystem" && r.Name == "GetZonePos" &&
@@ -363,13 +363,13 @@ internal sealed class Repairs {
         return GameMethod("Inventory", "Changed", 2);
       return null;
     });
-    Require(sector == 13, $"Expected thirteen creature sector/effect/inventory API calls, found {sector}");
+    Require(calls == 13, $"Expected thirteen creature sector/effect/inventory API calls, found {calls}");
     int minimap = 0;
     foreach (MethodDefinition method in Methods()) {
       foreach (Instruction instruction in method.Body.Instructions.ToArray()) {
-        if (instruction.Operand is not FieldReference ambiguous ||
-            ambiguous.DeclaringType.FullName != "Minimap" ||
-            ambiguous.Name != "noForest") continue;
+        if (instruction.Operand is not FieldReference noForest ||
+            noForest.DeclaringType.FullName != "Minimap" ||
+            noForest.Name != "noForest") continue;
         Require(instruction.OpCode == OpCodes.Ldfld, "Unexpected minimap color access");
         FieldDefinition current = GameType("Minimap").Fields.Single(x => x.Name == "s_noForestColor");
         Require(
@@ -485,10 +485,10 @@ internal sealed class Repairs {
     );
     TypeReference methodInfo = mod.ImportReference(core.GetType("System.Reflection.MethodInfo"));
     FieldDefinition spawner = type.Fields.Single(
-      f => f.Name == (gameType == "Inventory" ? "ItemAdder" : "ItemSpawner")
+      f => f.Name == (isInventory ? "ItemAdder" : "ItemSpawner")
     );
     FieldDefinition multiplier = type.Fields.Single(
-      f => f.Name == (gameType == "Inventory" ? "ItemAddMultiplier" : "ItemSpawnMultiplier")
+      f => f.Name == (isInventory ? "ItemAddMultiplier" : "ItemSpawnMultiplier")
     );
     setup.Emit(OpCodes.Ldtoken, Import(current));
     setup.Emit(OpCodes.Call, getFromHandle);
